@@ -1045,7 +1045,7 @@ namespace FEZPanel
                 // chipset turns the result into false but leaves the port open.
                 if (success)
                 {
-                    if (_Port.GetChipset() != Chipset.Unsupported)
+                    if (_Port.GetChipset() != Chipset.None)
                     {
                         _Port.Disposed += new EventHandler(this._Port_Disposed);
                         _Port.ErrorReceived += new SerialErrorReceivedEventHandler(this._Port_ErrorReceived);

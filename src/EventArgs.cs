@@ -25,6 +25,50 @@ namespace FEZPanel
     /// <param name="e">A TransmitCompleteEventArgs that contains the transmission response data.</param>
     public delegate void TransmitCompleteEventHandler(object sender, TransmitCompleteEventArgs e);
 
+    public class DeviceEventArgs : System.EventArgs
+    {
+        public Chipset Chipset { get; private set; }
+
+        public DeviceEventArgs(Chipset chipset)
+        {
+            Chipset = chipset;
+        }
+    }
+
+    public class MessageEventArgs : System.EventArgs
+    {
+        public string Message { get; private set; }
+        public bool Result { get; private set; }
+
+        public MessageEventArgs(string message, bool result)
+        {
+            Message = message;
+            Result = result;
+        }
+    }
+
+    public class TransmitCompleteEventArgs : System.EventArgs
+    {
+        public XModemResult Result { get; private set; }
+
+        public TransmitCompleteEventArgs(XModemResult result)
+        {
+            Result = result;
+        }
+    }
+
+    public class ReceiveCompleteEventArgs : System.EventArgs
+    {
+        public XModemResult Result { get; private set; }
+        public byte[] Data { get; private set; }
+
+        public ReceiveCompleteEventArgs(XModemResult result, byte[] data)
+        {
+            Result = result;
+            Data = data;
+        }
+    }
+
     /// <summary>
     /// Negative values are failures, positive values are outcomes that ended without an error, and
     /// zero means no result.

@@ -6,6 +6,22 @@ using System.IO;
 namespace FEZPanel
 {
     /// <summary>
+    /// An SDK file with its signature: the signature file's path for a deployment, or the hash
+    /// actually computed when CheckSDKIntegrity lists a corrupt file.
+    /// </summary>
+    public class SDKFile
+    {
+        public string File { get; private set; }
+        public string Signature { get; private set; }
+
+        public SDKFile(string file, string signature)
+        {
+            File = file;
+            Signature = signature;
+        }
+    }
+
+    /// <summary>
     /// Methods for working with and maintaining the .NET Micro Framework Software 
     /// Development Kit.
     /// <para>The "SDK.BuildSDKHashList()" method can construct a hash list of the SDK

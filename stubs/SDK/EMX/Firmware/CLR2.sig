@@ -1,0 +1,1 @@
+stand-in signature of CLR2.HEX
