@@ -132,6 +132,7 @@ namespace FEZPanel
             set
             {
                 _Settings = value;
+                _Settings.PropertyChanged += new EventHandler(this._Settings_PropertyChanged);
                 this._Settings_PropertyChanged(this, EventArgs.Empty);
             }
         }
@@ -952,6 +953,7 @@ namespace FEZPanel
         public Device(string port)
         {
             _Settings = new Settings(port);
+            _Settings.PropertyChanged += new EventHandler(this._Settings_PropertyChanged);
             _BootLoaderVersion = "";
 
             _Firmware = new FirmwareClass(this);
@@ -960,6 +962,7 @@ namespace FEZPanel
         public Device(Settings settings)
         {
             _Settings = settings;
+            _Settings.PropertyChanged += new EventHandler(this._Settings_PropertyChanged);
             _BootLoaderVersion = "";
 
             _Firmware = new FirmwareClass(this);

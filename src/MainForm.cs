@@ -41,9 +41,9 @@ namespace FEZPanel
             status.AutoSize = true;
             sdkVersions.AutoSize = true;
 
-            Row("Board", portList, NewButton("Connect", Connect_Click), NewButton("Disconnect", delegate { device.Disconnect(); }), status);
+            Row("Board", portList, NewButton("Connect", Connect_Click), NewButton("Disconnect", delegate { device.Disconnect(); Log("Connected: " + device.IsConnected); }), status);
             Row("Firmware", NewButton("Erase", delegate { Log("Firmware erase: " + device.Firmware.Erase()); }),
-                NewButton("Upgrade", FirmwareUpgrade_Click), NewButton("Run", delegate { Log("Firmware run: " + device.Firmware.Run()); }));
+                NewButton("Upgrade", FirmwareUpgrade_Click), NewButton("Run", delegate { Log("Firmware run: " + device.Firmware.Run() + ", connected: " + device.IsConnected); }));
             Row("Application", NewButton("Erase", delegate { Log("Application erase: " + device.Application.Erase()); }),
                 NewButton("Protect", delegate { Log("Application protect: " + device.Application.Protect()); }),
                 NewButton("Upload", ApplicationUpload_Click), NewButton("Read", delegate { device.Application.ReadAsync(); }));

@@ -10,7 +10,7 @@ namespace FEZPanel.Tests
 {
     public class SDKTests
     {
-        public static readonly string StubSDK = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/SDK"));
+        public static readonly string StubSDK = Path.Combine(StandIn.Stubs, "SDK");
 
         [Fact]
         public void IntegrityPassesOnTheStandInSDK()
