@@ -188,7 +188,7 @@ namespace FEZPanel
             File.WriteAllBytes(jitname, file);
 
             ProcessStartInfo info = new ProcessStartInfo(jitname, ("update " + Process.GetCurrentProcess().Id));
-            info.WorkingDirectory = workingdir;
+            info.WorkingDirectory = Environment.CurrentDirectory;
             info.UseShellExecute = false;
             Process.Start(info);
             Application.Exit();
