@@ -38,6 +38,8 @@ namespace FEZPanel
             log.ScrollBars = ScrollBars.Vertical;
             portList.DropDownStyle = ComboBoxStyle.DropDownList;
             portList.Items.AddRange(SerialPort.GetPortNames());
+            if (portList.Items.Count > 0)
+                portList.SelectedIndex = 0;
             status.AutoSize = true;
             sdkVersions.AutoSize = true;
 
@@ -142,7 +144,7 @@ namespace FEZPanel
             string sdk = SDK.GetSDKFolder();
             if (string.IsNullOrEmpty(sdk))
                 return;
-            if (device.IsUSBizi)
+            if (device.Chipset != Chipset.EMX)
                 device.Firmware.UpgradeAsync(File.ReadAllBytes(sdk + @"\USBizi\Firmware\USBizi_CLR.GHI"));
             else
             {
