@@ -552,8 +552,8 @@ namespace FEZPanel
             }
             /// <summary>
             /// Unlike Erase, this waits for the erase to finish. It polls once a second until the
-            /// bootloader prompt "BL" appears in the accumulated text, and success means "Done" was
-            /// seen. The loop has no other exit.
+            /// bootloader prompt "BL" appears in the accumulated text, for at most a minute, and
+            /// success means "Done" was seen.
             /// </summary>
             public bool EMXErase()
             {
@@ -566,8 +566,9 @@ namespace FEZPanel
                     StringBuilder builder = new StringBuilder();
 
                     var loop = true;
+                    var polls = 0;
 
-                    while (loop)
+                    while (loop && polls++ < 60)
                     {
                         Thread.Sleep(1000);
                         builder.Append(Parent._Port.ReadExisting());
@@ -584,87 +585,98 @@ namespace FEZPanel
             /// <summary>
             /// Runs on a separate thread so the UI stays responsive. The steps must run in this
             /// order: erase EMX memory, send TinyBooter by XMODEM, leave the serial bootloader,
-            /// then connect again over USB to deploy the runtime files. Any failed step reports a
-            /// message and stops the remaining steps.
+            /// then connect again over USB to deploy the runtime files. Any failed step, or any
+            /// exception, reports a message and stops the remaining steps.
             /// </summary>
             public void EMXUpgrade(string tinybooter, SDKFile[] clr)
             {
                 Thread bearanormal = new Thread(delegate()
                 {
-                    Message("Erasing EMX memory...");
-                    if (EMXErase())
+                    // A failure that throws, such as a missing TinyBooter file or a serial timeout, is
+                    // reported like the others instead of ending the program.
+                    try
                     {
-                        Message("EMX memory erased");
-                    }
-                    else
-                    {
-                        Message("ERROR: Could not erase EMX memory", false);
-                        return;
-                    }
-
-                    Message("Updating TinyBooter...");
-                    if (Upgrade(File.ReadAllBytes(tinybooter)))
-                    {
-                        Message("TinyBooter successfully updated");
-                    }
-                    else
-                    {
-                        Message("ERROR: Could not update TinyBooter", false);
-                        return;
-                    }
-
-                    Message("Exiting RENVABEX BootLoader...");
-                    // The serial link must be closed before the device restarts into TinyBooter
-                    // and shows up over USB.
-                    Parent.Disconnect();
-
-                    Message("Connecting to EMX device...");
-
-                    MFDeploy app = new MFDeploy();
-                    // Connects through the MFDeploy engine over USB to the device named "EMX_EMX".
-                    MFUsbPort serialPort = new MFUsbPort("EMX_EMX");
-                    MFDevice mFDevice = app.Connect(serialPort);
-
-                    if (mFDevice == null)
-                    {
-                        Message("ERROR: Could not connect to EMX device", false);
-                        return;
-                    }
-
-                    Message("Successfully connected");
-
-                    mFDevice.OnProgress += new MFDevice.OnProgressHandler(emx_OnProgress);
-                    Message("Deploying EMX firmware...");
-                    List<uint> executables = new List<uint>(4);
-                    uint address;
-
-                    foreach (SDKFile file in clr)
-                    {
-                        Message("Deploying: " + file.File);
-                        // Deploy may set address to an entry point. Zero means the file has none,
-                        // so it is not queued for execution.
-                        address = 0;
-                        if (mFDevice.Deploy(file.File, file.Signature, ref address))
+                        Message("Erasing EMX memory...");
+                        if (EMXErase())
                         {
-                            if (address != 0)
-                                executables.Add(address);
+                            Message("EMX memory erased");
                         }
                         else
                         {
-                            Message("ERROR: Could not deploy \"" + file.File + "\"");
+                            Message("ERROR: Could not erase EMX memory", false);
                             return;
                         }
-                    }
-                    // A trailing zero is always executed last, after every collected entry point.
-                    executables.Add(0);
 
-                    Message("Executing firmware...");
-                    foreach (uint uri in executables)
-                    {
-                        Message("execution result: " + (mFDevice.Execute(uri) ? "success" : "failure"));
+                        Message("Updating TinyBooter...");
+                        if (Upgrade(File.ReadAllBytes(tinybooter)))
+                        {
+                            Message("TinyBooter successfully updated");
+                        }
+                        else
+                        {
+                            Message("ERROR: Could not update TinyBooter", false);
+                            return;
+                        }
+
+                        Message("Exiting RENVABEX BootLoader...");
+                        // The serial link must be closed before the device restarts into TinyBooter
+                        // and shows up over USB.
+                        Parent.Disconnect();
+
+                        Message("Connecting to EMX device...");
+
+                        MFDeploy app = new MFDeploy();
+                        // Connects through the MFDeploy engine over USB to the device named "EMX_EMX".
+                        MFUsbPort serialPort = new MFUsbPort("EMX_EMX");
+                        MFDevice mFDevice = app.Connect(serialPort);
+
+                        if (mFDevice == null)
+                        {
+                            Message("ERROR: Could not connect to EMX device", false);
+                            return;
+                        }
+
+                        Message("Successfully connected");
+
+                        mFDevice.OnProgress += new MFDevice.OnProgressHandler(emx_OnProgress);
+                        Message("Deploying EMX firmware...");
+                        List<uint> executables = new List<uint>(4);
+                        uint address;
+
+                        foreach (SDKFile file in clr)
+                        {
+                            Message("Deploying: " + file.File);
+                            // Deploy may set address to an entry point. Zero means the file has none,
+                            // so it is not queued for execution.
+                            address = 0;
+                            if (mFDevice.Deploy(file.File, file.Signature, ref address))
+                            {
+                                if (address != 0)
+                                    executables.Add(address);
+                            }
+                            else
+                            {
+                                Message("ERROR: Could not deploy \"" + file.File + "\"", false);
+                                mFDevice.Dispose();
+                                app.Dispose();
+                                return;
+                            }
+                        }
+                        // A trailing zero is always executed last, after every collected entry point.
+                        executables.Add(0);
+
+                        Message("Executing firmware...");
+                        foreach (uint uri in executables)
+                        {
+                            Message("execution result: " + (mFDevice.Execute(uri) ? "success" : "failure"));
+                        }
+                        mFDevice.Dispose();
+                        app.Dispose();
                     }
-                    mFDevice.Dispose();
-                    app.Dispose();
+                    catch (Exception exception)
+                    {
+                        Message("ERROR: " + exception.Message, false);
+                    }
                 });
                 bearanormal.Start();
             }

@@ -43,8 +43,7 @@ namespace FEZPanel
         /// or BetaSDKVersion.</param>
         public static Version GetOnlineSDKVersion(string sdk = ReleaseSDKVersion)
         {
-            // Fallback used when the download fails, so the parse below always has three
-            // dot-separated parts to read.
+            // Fallback used when the download fails or its reply is not a version.
             string version = "1.0.11";
             System.Net.WebClient wc = new System.Net.WebClient();
             try
@@ -59,26 +58,34 @@ namespace FEZPanel
                 // The client is disposed whether or not the download succeeded.
                 wc.Dispose();
             }
-            // The reply must hold at least three dot-separated integers, or the parse throws; a
-            // fourth part is ignored.
+            // The reply must hold at least three dot-separated integers, or the fallback is
+            // returned; a fourth part is ignored.
             string[] vStrings = version.Split('.');
 
-            return new Version(int.Parse(vStrings[0]), int.Parse(vStrings[1]), int.Parse(vStrings[2]));
+            try
+            {
+                return new Version(int.Parse(vStrings[0]), int.Parse(vStrings[1]), int.Parse(vStrings[2]));
+            }
+            catch
+            {
+                return new Version(1, 0, 11);
+            }
         }
 
         public static bool TryGetLocalSDKVersion(out Version version)
         {
             version = GetLocalSDKVersion();
 
-            // A Build of -1 marks a version that was never found: both the "0.0.-1" default and
-            // the parameterless Version constructor give -1 here.
+            // A Build of -1 marks a version that was never found: GetLocalSDKVersion then returns
+            // the parameterless Version, whose Build is -1.
             return (version.Build != -1);
         }
 
         public static Version GetLocalSDKVersion()
         {
-            // Stays in place when no line of the release notes mentions "SDK Version"; its -1
-            // build is what TryGetLocalSDKVersion treats as failure.
+            // Stays in place when no line of the release notes mentions "SDK Version"; the
+            // parameterless Version is then returned, whose -1 build TryGetLocalSDKVersion treats
+            // as failure.
             string version = "0.0.-1";
 
             // The folder is looked up once and cached in SDKFolder for later calls.
@@ -87,26 +94,34 @@ namespace FEZPanel
                     return new Version();
             
             StreamReader sr = new StreamReader(new FileStream(SDKFolder + "\\Release Notes.rtf", FileMode.Open, FileAccess.Read));
-            string line = sr.ReadLine();
-            int vStart, vEnd;
-
-            while (line != null)
+            try
             {
-                if (line.Contains("SDK Version"))
+                string line = sr.ReadLine();
+                int vStart, vEnd;
+
+                while (line != null)
                 {
-                    // The version is taken from after the last space up to the last backslash, so
-                    // a line ending "SDK Version 4.1.5\par" yields "4.1.5".
-                    vStart = line.LastIndexOf(" ")+1;
-                    vEnd = line.LastIndexOf("\\");
-                    version = line.Substring(vStart, vEnd - vStart);
+                    if (line.Contains("SDK Version"))
+                    {
+                        // The version is taken from after the last space up to the last backslash, so
+                        // a line ending "SDK Version 4.1.5\par" yields "4.1.5".
+                        vStart = line.LastIndexOf(" ")+1;
+                        vEnd = line.LastIndexOf("\\");
+                        version = line.Substring(vStart, vEnd - vStart);
 
-                    break;
+                        break;
+                    }
+
+                    line = sr.ReadLine();
                 }
-
-                line = sr.ReadLine();
+            }
+            finally
+            {
+                sr.Close(); sr.Dispose();
             }
 
-            sr.Close(); sr.Dispose();
+            if (version == "0.0.-1")
+                return new Version();
 
             string[] vStrings = version.Split('.');
 

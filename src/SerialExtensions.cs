@@ -55,8 +55,9 @@ namespace FEZPanel
             port.Write("V");
             Thread.Sleep(80);
 
-            // Throws if the reply is shorter than four characters.
-            return port.ReadExisting().Substring(0,4);
+            // A reply shorter than four characters, or none, gives no version.
+            try { return port.ReadExisting().Substring(0,4); }
+            catch { return ""; }
         }
 
         public static bool IsFEZ(this SerialPort port)

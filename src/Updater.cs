@@ -119,6 +119,7 @@ namespace FEZPanel
 
         private void check_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Error != null)
             {
                 if (UpdateCheckEvent != null)
@@ -151,6 +152,7 @@ namespace FEZPanel
 
         private void dl_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Error != null)
             {
                 if (UpdateDownloadEvent != null)
@@ -170,14 +172,14 @@ namespace FEZPanel
 
         /// <summary>
         /// Apply the update
-        /// This moves the running FEZPanel.exe aside as old_FEZPanel.exe (removing an earlier one first), writes the new FEZPanel.exe, starts it with the current process id and exits
+        /// In the running FEZPanel.exe's folder, this moves it aside as old_FEZPanel.exe (removing an earlier one first), writes the new FEZPanel.exe, starts it there with the current process id and exits
         /// </summary>
         /// <param name="file">The new updated FEZPanel.exe</param>
         public void Update(byte[] file)
         {
             string oldfile = Application.ExecutablePath;
-            string jitname = Environment.CurrentDirectory + "\\FEZPanel.exe";
-            string workingdir = Environment.CurrentDirectory + "\\";
+            string jitname = Path.Combine(Path.GetDirectoryName(oldfile), "FEZPanel.exe");
+            string workingdir = Path.GetDirectoryName(oldfile) + "\\";
             if (File.Exists(workingdir + "old_FEZPanel.exe"))
             {
                 File.SetAttributes(workingdir + "old_FEZPanel.exe", FileAttributes.Normal);
@@ -188,7 +190,7 @@ namespace FEZPanel
             File.WriteAllBytes(jitname, file);
 
             ProcessStartInfo info = new ProcessStartInfo(jitname, ("update " + Process.GetCurrentProcess().Id));
-            info.WorkingDirectory = Environment.CurrentDirectory;
+            info.WorkingDirectory = Path.GetDirectoryName(oldfile);
             info.UseShellExecute = false;
             Process.Start(info);
             Application.Exit();
@@ -200,7 +202,8 @@ namespace FEZPanel
         /// <param name="handle">Parent process id (that started the FEZPanel.exe version that might have needed updates) will be terminated</param>
         public static void Finish(int handle)
         {
-            try { Process.GetProcessById(handle).Kill(); }
+            // The old process's file can be deleted only once the process has exited.
+            try { Process old = Process.GetProcessById(handle); old.Kill(); old.WaitForExit(); }
             catch { }
             if (File.Exists(Environment.CurrentDirectory + "\\old_FEZPanel.exe"))
             {
@@ -233,6 +236,7 @@ namespace FEZPanel
 
         private void changelog_DownloadStringCompleted(object sender, DownloadStringCompletedEventArgs e)
         {
+            ((WebClient)sender).Dispose();
             if (e.Error != null)
             {
                 if (ChangelogEvent != null)

@@ -4,12 +4,14 @@ be attached here. It serves a pseudo-terminal, linked at LINK (a name Mono's Ser
 as /dev/ttyUSB0; making it needs root), answers the bootloader's one-letter commands and moves
 firmware and applications with its own XMODEM. It prints what it does, one line each.
 
-Usage: board.py LINK USBizi|EMX [--fault checksum|resend|skip]
+Usage: board.py LINK USBizi|EMX [--fault checksum|resend|skip|lateversion|noprompt]
   checksum: as XMODEM receiver, opens with NAK (8-bit checksum) and NAKs the first block once
   resend:   as XMODEM sender, spoils the first block once, then sends it again after its ACK
   skip:     as XMODEM sender, numbers the second block 3 (out of sequence)
+  lateversion: answers V with its first character, and the rest of the answer 0.3 s later
+  noprompt: never ends an erase: it prints a dot every half second and never the BL prompt
 """
-import hashlib, os, pty, select, signal, sys, time, tty
+import hashlib, os, pty, select, signal, sys, threading, time, tty
 
 SOH, EOT, ACK, NAK, CAN, SUB = 0x01, 0x04, 0x06, 0x15, 0x18, 0x1A
 
@@ -27,7 +29,7 @@ class Board:
     def __init__(self, fd, chipset, fault):
         self.fd, self.usbizi, self.fault = fd, chipset == 'USBizi', fault
         self.firmware = self.application = None
-        self.protected = self.running = False
+        self.protected = self.running = self.erasing = False
 
     def read(self, timeout=10):
         if not select.select([self.fd], [], [], timeout)[0]:
@@ -118,19 +120,29 @@ class Board:
 
     def serve(self):
         while True:
-            command = chr(self.read(None))
+            command = self.read(0.5 if self.erasing else None)
+            if command is None:
+                self.write('.')
+                continue
+            command = chr(command)
             if self.running:
                 continue
             if command == 'N':
                 self.write('Hardware Info: U1\r\nBL' if self.usbizi else 'Hardware Info: EMX\r\nBL')
             elif command == 'V':
-                self.write('1.06\r\nBL' if self.usbizi else '1.12\r\nBL')
+                answer = '1.06\r\nBL' if self.usbizi else '1.12\r\nBL'
+                if self.fault == 'lateversion':
+                    self.write(answer[0])
+                    threading.Timer(0.3, self.write, [answer[1:]]).start()
+                else:
+                    self.write(answer)
             elif command == 'Q':
                 self.write('BL')
             elif command == 'E' and self.confirmed():
                 self.firmware = None
                 time.sleep(0.3)
-                self.write('Erasing... Done\r\nBL')
+                self.erasing = self.fault == 'noprompt'
+                self.write('Erasing...' if self.erasing else 'Erasing... Done\r\nBL')
                 print('firmware erased', flush=True)
             elif command == 'X':
                 self.firmware = self.keep('firmware', self.receive()) or self.firmware

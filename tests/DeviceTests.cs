@@ -31,11 +31,12 @@ namespace FEZPanel.Tests
         }
 
         [Theory]
-        [InlineData("USBizi", Chipset.USBizi, "1.06")]
-        [InlineData("EMX", Chipset.EMX, "1.12")]
-        public void ConnectGivesChipsetAndVersionUntilDisconnect(string board, Chipset chipset, string version)
+        [InlineData("USBizi", Chipset.USBizi, "1.06", null)]
+        [InlineData("EMX", Chipset.EMX, "1.12", null)]
+        [InlineData("USBizi", Chipset.USBizi, "", "lateversion")]
+        public void ConnectGivesChipsetAndVersionUntilDisconnect(string board, Chipset chipset, string version, string fault)
         {
-            using (StandIn stub = StandIn.Board(board))
+            using (StandIn stub = StandIn.Board(board, fault))
             {
                 Device device = new Device(stub.Address);
                 Chipset connected = Chipset.None;
@@ -119,12 +120,12 @@ namespace FEZPanel.Tests
             }
         }
 
-        private static List<string> EMXUpgrade(Device device, string clr)
+        private static List<string> EMXUpgrade(Device device, string tinybooter, string clr, int wait = 10000)
         {
             string firmware = SDKTests.StubSDK + @"\EMX\Firmware\";
             BlockingCollection<string> messages = new BlockingCollection<string>();
             device.Firmware.MessageUpdateEvent += (sender, e) => messages.Add(e.Message);
-            device.Firmware.EMXUpgrade(firmware + @"TinyBooter\TinyBooter.GHI", new SDKFile[] {
+            device.Firmware.EMXUpgrade(firmware + tinybooter, new SDKFile[] {
                 new SDKFile(firmware + clr, firmware + "CLR.sig"),
                 new SDKFile(firmware + "CLR2.HEX", firmware + "CLR2.sig"),
                 new SDKFile(firmware + "Config.HEX", firmware + "Config.sig") });
@@ -132,7 +133,7 @@ namespace FEZPanel.Tests
             string message;
             while (received.Count(m => m.StartsWith("execution result")) < 3 && !received.Any(m => m.StartsWith("ERROR")))
             {
-                Assert.True(messages.TryTake(out message, 10000), "no message from the EMX upgrade");
+                Assert.True(messages.TryTake(out message, wait), "no message from the EMX upgrade");
                 received.Add(message);
             }
             return received;
@@ -144,14 +145,21 @@ namespace FEZPanel.Tests
             using (StandIn board = StandIn.Board("EMX"))
             {
                 Device device = Connect(board);
-                List<string> messages = EMXUpgrade(device, "CLR.HEX");
+                List<string> messages = EMXUpgrade(device, @"TinyBooter\TinyBooter.GHI", "CLR.HEX");
                 board.Expect("firmware erased");
                 board.Expect("firmware " + new System.IO.FileInfo(SDKTests.StubSDK + "/EMX/Firmware/TinyBooter/TinyBooter.GHI").Length + " bytes");
                 Assert.Equal(new[] { "Executing firmware...", "execution result: success", "execution result: success", "execution result: success" },
                     messages.Skip(messages.Count - 4));
 
                 Assert.True(device.Connect());
-                Assert.StartsWith("ERROR: Could not deploy", EMXUpgrade(device, "Missing.HEX").Last());
+                Assert.StartsWith("ERROR: Could not deploy", EMXUpgrade(device, @"TinyBooter\TinyBooter.GHI", "Missing.HEX").Last());
+
+                Assert.True(device.Connect());
+                Assert.StartsWith("ERROR: Could not find file", EMXUpgrade(device, @"TinyBooter\Missing.GHI", "CLR.HEX").Last());
+            }
+            using (StandIn board = StandIn.Board("EMX", "noprompt"))
+            {
+                Assert.Equal("ERROR: Could not erase EMX memory", EMXUpgrade(Connect(board), @"TinyBooter\TinyBooter.GHI", "CLR.HEX", 70000).Last());
             }
         }
 

@@ -20,8 +20,7 @@ namespace FEZPanel.Tests
             Assert.Empty(corrupt);
         }
 
-        [Fact]
-        public void IntegrityListsChangedAndMissingFiles()
+        private static string CopyOfStubSDK()
         {
             string copy = Path.Combine(Path.GetTempPath(), "sdk-" + Guid.NewGuid());
             foreach (string file in Directory.GetFiles(StubSDK, "*", SearchOption.AllDirectories))
@@ -30,6 +29,13 @@ namespace FEZPanel.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
+            return copy;
+        }
+
+        [Fact]
+        public void IntegrityListsChangedAndMissingFiles()
+        {
+            string copy = CopyOfStubSDK();
             File.AppendAllText(copy + "/EMX/Firmware/CLR.sig", "changed");
             File.Delete(copy + "/EMX/Firmware/Config.HEX");
 
@@ -44,7 +50,9 @@ namespace FEZPanel.Tests
         [Fact]
         public void LocalVersionAndHashListComeFromTheSavedFolder()
         {
-            Application.UserAppDataRegistry.SetValue("GHISDKFolder", StubSDK);
+            // SDK keeps the first folder it reads for the whole run; no other test reads it.
+            string copy = CopyOfStubSDK();
+            Application.UserAppDataRegistry.SetValue("GHISDKFolder", copy);
 
             Version version;
             Assert.True(SDK.TryGetLocalSDKVersion(out version));
@@ -52,6 +60,11 @@ namespace FEZPanel.Tests
 
             string hashes = new ResourceManager("FEZPanel.Properties.Resources", typeof(SDK).Assembly).GetString("hashes");
             Assert.Equal(hashes, SDK.BuildSDKHashList());
+
+            File.WriteAllText(copy + "/Release Notes.rtf", "{\\rtf1 Release notes\\par\n}\n");
+            Assert.False(SDK.TryGetLocalSDKVersion(out version));
+            Application.UserAppDataRegistry.SetValue("GHISDKFolder", StubSDK);
+            Directory.Delete(copy, true);
         }
     }
 }

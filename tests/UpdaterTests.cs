@@ -54,6 +54,9 @@ namespace FEZPanel.Tests
             Assert.Equal(new Version(4, 1, 8), SDK.GetOnlineSDKVersion(SDK.ReleaseSDKVersion));
             Assert.Equal(new Version(4, 2, 0), SDK.GetOnlineSDKVersion(SDK.BetaSDKVersion));
 
+            File.WriteAllText(Path.Combine(folder, "beta-sdk-version.txt"), "<html>Service unavailable</html>");
+            Assert.Equal(new Version(1, 0, 11), SDK.GetOnlineSDKVersion(SDK.BetaSDKVersion));
+
             File.Delete(Path.Combine(folder, "beta-sdk-version.txt"));
             Assert.Equal(new Version(1, 0, 11), SDK.GetOnlineSDKVersion(SDK.BetaSDKVersion));
         }
