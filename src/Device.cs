@@ -378,7 +378,7 @@ namespace FEZPanel
             private Microsoft.Win32.SafeHandles.SafeFileHandle m_Handle;
         }
 
-        #region XMODEM
+        #region Firmware and application commands
         /// <summary>
         /// Firmware commands sent to the bootloader: erase, run, and XMODEM upload. The EMX path
         /// also covers the USB deployment that follows.
@@ -590,7 +590,7 @@ namespace FEZPanel
             /// </summary>
             public void EMXUpgrade(string tinybooter, SDKFile[] clr)
             {
-                Thread bearanormal = new Thread(delegate()
+                Thread upgrade = new Thread(delegate()
                 {
                     // A failure that throws, such as a missing TinyBooter file or a serial timeout, is
                     // reported like the others instead of ending the program.
@@ -627,8 +627,8 @@ namespace FEZPanel
 
                         MFDeploy app = new MFDeploy();
                         // Connects through the MFDeploy engine over USB to the device named "EMX_EMX".
-                        MFUsbPort serialPort = new MFUsbPort("EMX_EMX");
-                        MFDevice mFDevice = app.Connect(serialPort);
+                        MFUsbPort usbPort = new MFUsbPort("EMX_EMX");
+                        MFDevice mFDevice = app.Connect(usbPort);
 
                         if (mFDevice == null)
                         {
@@ -666,9 +666,9 @@ namespace FEZPanel
                         executables.Add(0);
 
                         Message("Executing firmware...");
-                        foreach (uint uri in executables)
+                        foreach (uint entryPoint in executables)
                         {
-                            Message("execution result: " + (mFDevice.Execute(uri) ? "success" : "failure"));
+                            Message("execution result: " + (mFDevice.Execute(entryPoint) ? "success" : "failure"));
                         }
                         mFDevice.Dispose();
                         app.Dispose();
@@ -678,7 +678,7 @@ namespace FEZPanel
                         Message("ERROR: " + exception.Message, false);
                     }
                 });
-                bearanormal.Start();
+                upgrade.Start();
             }
             /// <summary>
             /// Converts the engine's byte counts to a whole percentage. For example, value 50 of
@@ -752,7 +752,7 @@ namespace FEZPanel
                 }
             }
             private ProgressChangedEventHandler UpgradeProgressChangedEvent_Event;
-            public event ProgressChangedEventHandler UpgradeProgressChnagedEvent
+            public event ProgressChangedEventHandler UpgradeProgressChangedEvent
             {
                 add
                 {

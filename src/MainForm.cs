@@ -65,7 +65,7 @@ namespace FEZPanel
             device.Firmware.MessageUpdateEvent += delegate(object sender, MessageEventArgs e) { Log(e.Message); };
             device.Firmware.UpgradeProgressChangedEvent += Progress;
             device.Firmware.UpgradeCompleteEvent += delegate(object sender, TransmitCompleteEventArgs e) { Log("Firmware upgrade: " + e.Result); };
-            device.Application.UpgradeProgressChnagedEvent += Progress;
+            device.Application.UpgradeProgressChangedEvent += Progress;
             device.Application.UpgradeCompleteEvent += delegate(object sender, TransmitCompleteEventArgs e) { Log("Application upload: " + e.Result); };
             device.Application.ApplicationReceivedEvent += Application_Received;
             updater.UpdateDownloadProgressEvent += Progress;

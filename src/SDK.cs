@@ -162,9 +162,9 @@ namespace FEZPanel
 
         public static bool CheckSDKIntegrity(string sdk)
         {
-            SDKFile[] d;
+            SDKFile[] corrupt;
 
-            return CheckSDKIntegrity(sdk, out d);
+            return CheckSDKIntegrity(sdk, out corrupt);
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace FEZPanel
             set
             {
                 _PortName = value;
-                this.Pop();
+                this.OnPropertyChanged();
             }
         }
         public int BaudRate
@@ -40,7 +40,7 @@ namespace FEZPanel
             set
             {
                 _BaudRate = value;
-                this.Pop();
+                this.OnPropertyChanged();
             }
         }
         public Parity Parity
@@ -50,7 +50,7 @@ namespace FEZPanel
             set
             {
                 _Parity = value;
-                this.Pop();
+                this.OnPropertyChanged();
             }
         }
         public int DataBits
@@ -60,7 +60,7 @@ namespace FEZPanel
             set
             {
                 _DataBits = value;
-                this.Pop();
+                this.OnPropertyChanged();
             }
         }
         public StopBits StopBits
@@ -70,7 +70,7 @@ namespace FEZPanel
             set
             {
                 _StopBits = value;
-                this.Pop();
+                this.OnPropertyChanged();
             }
         }
 
@@ -78,7 +78,7 @@ namespace FEZPanel
         /// Raised on every assignment, even when the value is unchanged. Values are not validated
         /// here; a bad one only surfaces when the port is opened.
         /// </summary>
-        private void Pop()
+        private void OnPropertyChanged()
         {
             if ((PropertyChanged != null))
             {

@@ -178,7 +178,7 @@ namespace FEZPanel
         public void Update(byte[] file)
         {
             string oldfile = Application.ExecutablePath;
-            string jitname = Path.Combine(Path.GetDirectoryName(oldfile), "FEZPanel.exe");
+            string newfile = Path.Combine(Path.GetDirectoryName(oldfile), "FEZPanel.exe");
             string workingdir = Path.GetDirectoryName(oldfile) + "\\";
             if (File.Exists(workingdir + "old_FEZPanel.exe"))
             {
@@ -187,9 +187,9 @@ namespace FEZPanel
             }
 
             File.Move(oldfile, workingdir + "old_FEZPanel.exe");
-            File.WriteAllBytes(jitname, file);
+            File.WriteAllBytes(newfile, file);
 
-            ProcessStartInfo info = new ProcessStartInfo(jitname, ("update " + Process.GetCurrentProcess().Id));
+            ProcessStartInfo info = new ProcessStartInfo(newfile, ("update " + Process.GetCurrentProcess().Id));
             info.WorkingDirectory = Path.GetDirectoryName(oldfile);
             info.UseShellExecute = false;
             Process.Start(info);
@@ -199,11 +199,11 @@ namespace FEZPanel
         /// <summary>
         /// Finish the update
         /// </summary>
-        /// <param name="handle">Parent process id (that started the FEZPanel.exe version that might have needed updates) will be terminated</param>
-        public static void Finish(int handle)
+        /// <param name="processId">Parent process id (that started the FEZPanel.exe version that might have needed updates) will be terminated</param>
+        public static void Finish(int processId)
         {
             // The old process's file can be deleted only once the process has exited.
-            try { Process old = Process.GetProcessById(handle); old.Kill(); old.WaitForExit(); }
+            try { Process old = Process.GetProcessById(processId); old.Kill(); old.WaitForExit(); }
             catch { }
             if (File.Exists(Environment.CurrentDirectory + "\\old_FEZPanel.exe"))
             {

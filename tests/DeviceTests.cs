@@ -172,7 +172,7 @@ namespace FEZPanel.Tests
                 byte[] application = Data(300);
                 List<int> progress = new List<int>();
                 TaskCompletionSource<XModemResult> done = new TaskCompletionSource<XModemResult>();
-                device.Application.UpgradeProgressChnagedEvent += (sender, e) => progress.Add(e.ProgressPercentage);
+                device.Application.UpgradeProgressChangedEvent += (sender, e) => progress.Add(e.ProgressPercentage);
                 device.Application.UpgradeCompleteEvent += (sender, e) => done.SetResult(e.Result);
                 device.Application.UpgradeAsync(application);
                 Assert.Equal(XModemResult.Success, Wait(done));
