@@ -163,8 +163,7 @@ namespace FEZPanel
                 }
                 try
                 {
-                    int fileType;
-                    fileType = GetFileType(handle);
+                    int fileType = GetFileType(handle);
                     // GetFileType returns 2 (FILE_TYPE_CHAR) for a serial device. 0
                     // (FILE_TYPE_UNKNOWN) is also let through because some virtual COM drivers
                     // report it.
@@ -203,12 +202,9 @@ namespace FEZPanel
             /// </summary>
             private void GetCommStateNative(ref Dcb lpDcb)
             {
-                int errors;
-                errors = 0;
-                SerialPortFixer.Comstat comStat;
-                comStat = default(SerialPortFixer.Comstat);
-                int attempt;
-                attempt = 0;
+                int errors = 0;
+                SerialPortFixer.Comstat comStat = default(SerialPortFixer.Comstat);
+                int attempt = 0;
                 // A ClearCommError failure throws at once and is not retried.
                 while ((attempt < SerialPortFixer.CommStateRetries))
                 {
@@ -234,8 +230,7 @@ namespace FEZPanel
             /// </summary>
             private void InitializeDcb()
             {
-                SerialPortFixer.Dcb dcb;
-                dcb = default(SerialPortFixer.Dcb);
+                SerialPortFixer.Dcb dcb = default(SerialPortFixer.Dcb);
                 GetCommStateNative(ref dcb);
                 dcb.Flags &= ~(1u << SerialPortFixer.DcbFlagAbortOnError);
 
@@ -244,8 +239,7 @@ namespace FEZPanel
 
             private static string GetMessage(int errorCode)
             {
-                StringBuilder buffer;
-                buffer = new System.Text.StringBuilder(512);
+                StringBuilder buffer = new System.Text.StringBuilder(512);
                 // 0x3200 is FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS |
                 // FORMAT_MESSAGE_ARGUMENT_ARRAY, so the system text is returned without expanding
                 // inserts. If no text is found, the fallback string is used.
@@ -264,12 +258,9 @@ namespace FEZPanel
             /// </summary>
             private void SetCommStateNative(ref Dcb lpDcb)
             {
-                int errors;
-                errors = 0;
-                SerialPortFixer.Comstat comStat;
-                comStat = default(SerialPortFixer.Comstat);
-                int attempt;
-                attempt = 0;
+                int errors = 0;
+                SerialPortFixer.Comstat comStat = default(SerialPortFixer.Comstat);
+                int attempt = 0;
                 while ((attempt < SerialPortFixer.CommStateRetries))
                 {
                     if (ClearCommError(this.m_Handle, ref errors, ref comStat) != true)
@@ -305,8 +296,7 @@ namespace FEZPanel
             /// </summary>
             private static void WinIoError()
             {
-                int errorCode;
-                errorCode = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                int errorCode = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 throw new IOException(GetMessage(errorCode), MakeHrFromErrorCode(errorCode));
             }
 
@@ -322,8 +312,7 @@ namespace FEZPanel
             /// </summary>
             public static void Execute(string portName)
             {
-                SerialPortFixer fixer;
-                fixer = default(SerialPortFixer);
+                SerialPortFixer fixer = default(SerialPortFixer);
                 try
                 {
                     fixer = new SerialPortFixer(portName);
@@ -862,8 +851,7 @@ namespace FEZPanel
                 if (Parent.IsConnected && Parent.IsUSBizi)
                 {
                     Parent._Port.Write("G");
-                    bool success = (new XModem(Parent._Port)).XModemReceive(out application) == XModemResult.Success;
-                    return success;
+                    return (new XModem(Parent._Port)).XModemReceive(out application) == XModemResult.Success;
                 }
                 application = null;
                 return false;

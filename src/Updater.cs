@@ -127,8 +127,7 @@ namespace FEZPanel
                 return;
             }
 
-            var localmd5 = GetSelfMD5();
-            if (localmd5 != e.Result)
+            if (GetSelfMD5() != e.Result)
             {
                 if (UpdateCheckEvent != null)
                     UpdateCheckEvent(this, new UpdateEventArgs(true, null, (bool)e.UserState, "A new update is available"));
